@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using ELVAZO.NetworkClient.Model;
+using System.Diagnostics;
+using System.IO;
+
+namespace ELVAZO.NetworkClient.Resources.LegacyResources
+{
+    internal static class ELVAZOTray
+    {
+        #region Public
+
+        public static Boolean HasRememberedLoginData(SessionData sessionData)
+        {
+            DDELoginInfo login = DDEHelper.GetLoginFromDDE();
+
+            if (login != null)
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        public static Boolean GetRememberedLoginData(SessionData sessionData)
+        {
+            DDELoginInfo login = DDEHelper.GetLoginFromDDE();
+
+            if (login != null)
+            {
+                ConfigClient configClient = VB6Environement.ReadConfiguration(login.config);
+
+                if (configClient != null)
+                {
+                    sessionData.ConfigClient = configClient;
+                    sessionData.LoginUserId = login.userid;
+                    sessionData.LoginPassword = login.password;
+
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public static void RememberLogin(SessionData sessionData)
+        {
+            Process.Start(Path.Combine(VB6Environement.GetEnvironmentPath(), "ELVAZOTray.exe"),
+                sessionData.LoginUserId.Trim() + " " +
+                sessionData.LoginPassword.Trim() + " " +
+                sessionData.ConfigClient.Name);
+        }
+
+        public static void ClearRememberedLogin(SessionData sessionData)
+        {
+            Process process = Process.GetProcessesByName("ELVAZOTray").FirstOrDefault();
+
+            if (process != null)
+            {
+                process.CloseMainWindow();
+                process.WaitForExit();
+            }
+        }
+
+        #endregion
+    }
+}

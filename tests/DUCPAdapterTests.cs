@@ -169,7 +169,7 @@ namespace ELVAZO.NetworkClient.Tests
             Session session = new Session(d => new MessageAction { Answer = MessageAnswer.Yes }, d => new MessageAction { Answer = MessageAnswer.Cancel });
             session.Run(string.Join("\n",
                 "> MSG|Warning|YesNoCancel|Titel|Kopf|Wirklich?", "< YES", "> MSG|Information|OkCancel|Titel|Kopf|Weiter?", "< CAN",
-                "> STA|Bereit", "> CHR", "<  !", "> CHS|" + charset, "> CTS", "< 025", "> CRL",
+                "> STA|Bereit", "> CHR", "<", "> CHS|" + charset, "> CTS", "< 025", "> CRL",
                 "> DLS|daten.txt", "> DLR|Zeile 1", "> DLE|PARAM", "> POL|Richtlinie",
                 "> BFR|upload.txt|1", "<bin " + upload, "> LNK|start.sh", "> BYE"));
 

@@ -26,7 +26,21 @@ namespace ELVAZO.NetworkClient.Tests
         private string log;
 
         public Session(params Func<SessionData, ScreenAction>[] answers)
+            : this(false, answers)
         {
+        }
+
+        /// <summary>
+        /// programUserInterface: die Ereignisse beantwortet der Konsolen-Client (Program)
+        /// </summary>
+        public Session(bool programUserInterface, params Func<SessionData, ScreenAction>[] answers)
+        {
+            Adapter.LoggedOn += (s, e) => Shown.Add("LoggedOn");
+            if (programUserInterface)
+            {
+                Program.Subscribe(Adapter);
+                return;
+            }
             foreach (var answer in answers)
             {
                 Answers.Enqueue(answer);
@@ -36,7 +50,6 @@ namespace ELVAZO.NetworkClient.Tests
                 Shown.Add(e.SessionData.Message != null ? "MSG " + e.SessionData.Message.Text : "SCR " + e.SessionData.Screens.Last().MaskName);
                 e.Action = Answers.Dequeue()(e.SessionData);
             };
-            Adapter.LoggedOn += (s, e) => Shown.Add("LoggedOn");
             Adapter.ShowStatusEvent += (s, e) => Shown.Add("STA " + e.SessionData.Status);
             Adapter.PolicyReceived += (s, e) => Shown.Add("POL " + e.SessionData.Policy);
             Adapter.ExecuteCommand += (s, e) => Shown.Add("EXE " + e.SessionData.Command);

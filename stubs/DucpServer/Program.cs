@@ -24,6 +24,7 @@ namespace DucpServer
         public static int Run(TcpListener listener, string user, string password, string features, TextReader script, TextWriter log)
         {
             using (TcpClient client = listener.AcceptTcpClient())
+            try
             {
                 listener.Stop();
                 Stream stream = client.GetStream();
@@ -57,19 +58,23 @@ namespace DucpServer
                     {
                         Send(stream, log, line.Substring(2).Replace('|', '\t'));
                     }
-                    else if (line.StartsWith("< "))
+                    else if (line.StartsWith("<"))
                     {
                         string read;
                         do
                         {
                             read = ReadLine(stream, log);
                         }
-                        while (read != null && !read.StartsWith(line.Substring(2).Replace('|', '\t')));
+                        while (read != null && !read.StartsWith(line.Substring(1).Trim().Replace('|', '\t')));
                     }
                 }
                 while (ReadLine(stream, log) != null)
                 {
                 }
+            }
+            catch (IOException)
+            {
+                log.WriteLine("Die Verbindung wurde getrennt.");
             }
             return 0;
         }

@@ -6,13 +6,17 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Principal;
+using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using ELVAZO.NetworkClient.Events;
 using ELVAZO.NetworkClient.Exceptions;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Actions;
 using ELVAZO.NetworkClient.Model.Enums;
+using ELVAZO.NetworkClient.Resources;
 using ELVAZO.NetworkClient.Resources.LegacyResources;
 
 namespace ELVAZO.NetworkClient
@@ -37,6 +41,17 @@ namespace ELVAZO.NetworkClient
 
         static int Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "/manager")
+            {
+                RunManager();
+                return 0;
+            }
+            if (args.Length > 0 && args[0] == "/sessions")
+            {
+                ShowSessions(args);
+                return 0;
+            }
+
             SessionData sessionData = new SessionData();
             loginFromArguments = args.Length == 3;
             if (loginFromArguments)
@@ -51,7 +66,7 @@ namespace ELVAZO.NetworkClient
             }
             if (sessionData.ConfigClient == null)
             {
-                Console.WriteLine("Aufruf: ElvazoClientNET.exe KONFIGURATION BENUTZER PASSWORT (ohne Argumente: die gemerkte Anmeldung)");
+                Console.WriteLine("Aufruf: ElvazoClientNET.exe KONFIGURATION BENUTZER PASSWORT (ohne Argumente: die gemerkte Anmeldung) | /sessions [PID] | /manager");
                 return 1;
             }
 
@@ -103,6 +118,44 @@ namespace ELVAZO.NetworkClient
             if (loginFromArguments && !ELVAZOTray.HasRememberedLoginData(e.SessionData))
             {
                 ELVAZOTray.RememberLogin(e.SessionData);
+            }
+            Client.RegisterInstance(new SessionInfo { Pid = Process.GetCurrentProcess().Id, UserId = e.SessionData.LoginUserId, ConfigName = e.SessionData.ConfigClient.Name });
+        }
+
+        #endregion
+
+        #region Sitzungsmanager
+
+        /// <summary>
+        /// Stellt den Manager bereit, bis keine seiner registrierten Sitzungen mehr läuft
+        /// </summary>
+        private static void RunManager()
+        {
+            Manager manager = new Manager();
+            ServiceHost host = new ServiceHost(manager);
+            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(), "net.pipe://localhost/ElvazoClientNET_Manager_" + WindowsIdentity.GetCurrent().User.Value);
+            host.Open();
+            do
+            {
+                Thread.Sleep(3000);
+            }
+            while (manager.GetAllInstances().Length > 0);
+            host.Close();
+        }
+
+        /// <summary>
+        /// Das Beispiel der Aufrufe für Legacy-Code: die aktiven Sitzungen, oder die mit dieser PID
+        /// </summary>
+        private static void ShowSessions(string[] args)
+        {
+            SessionInfo[] sessions = (args.Length > 1 ? new[] { Client.GetInstanceByPid(int.Parse(args[1])) } : Client.GetActiveSessions()).Where(s => s != null).ToArray();
+            foreach (SessionInfo session in sessions)
+            {
+                Console.WriteLine("{0}\t{1}\t{2}", session.Pid, session.UserId, session.ConfigName);
+            }
+            if (sessions.Length == 0)
+            {
+                Console.WriteLine("Keine aktive Sitzung.");
             }
         }
 

@@ -57,6 +57,7 @@ namespace System.ServiceModel
         }
     }
 
+    [Serializable]
     public class EndpointNotFoundException : Exception
     {
         public EndpointNotFoundException(string message, Exception innerException)

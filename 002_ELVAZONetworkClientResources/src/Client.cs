@@ -77,7 +77,7 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 logger.Debug("Kein Manager aktiv, der Manager wird gestartet...");
 
-                Process p = Process.Start(Assembly.GetEntryAssembly().CodeBase, "/manager");
+                Process p = Process.Start(Assembly.GetEntryAssembly().Location, "/manager");
                 p.WaitForInputIdle();
 
                 logger.Debug("Der Manager wurde gestartet.");

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Principal;
 using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -133,7 +132,7 @@ namespace ELVAZO.NetworkClient
         {
             Manager manager = new Manager();
             ServiceHost host = new ServiceHost(manager);
-            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(), "net.pipe://localhost/ElvazoClientNET_Manager_" + WindowsIdentity.GetCurrent().User.Value);
+            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(), Client.ManagerAddress);
             host.Open();
             do
             {
@@ -257,7 +256,6 @@ namespace ELVAZO.NetworkClient
 
             string[] words = line.Trim().Split(new[] { ' ' }, 2);
             string argument = words.Length > 1 ? words[1].Trim() : "";
-            ScreenField argumentField = null;
             ScreenCanvasField canvasField = null;
             switch (words[0])
             {
@@ -278,11 +276,13 @@ namespace ELVAZO.NetworkClient
                     ScreenFunction popup = Named(container.Popups, p => p.Name, keys.Length > 1 ? keys[1] : container.DefaultPopup != null ? container.DefaultPopup.Name : "(Standard-Popup)");
                     return record == null || popup == null ? null : new RecordAction { ChosenRecord = record, ChosenPopup = popup, RecordCount = 1 };
                 case "search":
+                    return ForField(fields, argument, new SearchAction());
                 case "lookup":
+                    return ForField(fields, argument, new LookupAction());
                 case "edit":
+                    return ForField(fields, argument, new DirectEditAction());
                 case "help":
-                    argumentField = Named(fields, f => f.Name, argument);
-                    break;
+                    return ForField(fields, argument, new FieldHelpAction());
                 case "file":
                     return new LoadBinaryFileAction { FileName = argument };
                 case "imghelp":
@@ -291,9 +291,15 @@ namespace ELVAZO.NetworkClient
                 case "cmd":
                     return new ExecuteCommandAction { Command = argument };
                 case "ces":
+                    canvasField = Named(canvasFields, f => canvasFields.IndexOf(f).ToString(), argument);
+                    return canvasField == null ? null : new ShowDesignerElementSettingsPageAction { ScreenCanvasFieldIndex = canvasFields.IndexOf(canvasField) };
                 case "delete":
                     canvasField = Named(canvasFields, f => canvasFields.IndexOf(f).ToString(), argument);
-                    break;
+                    if (canvasField != null)
+                    {
+                        canvasField.Deleted = true;
+                    }
+                    return null;
                 case "canvashelp":
                     if (canvas != null)
                     {
@@ -305,23 +311,15 @@ namespace ELVAZO.NetworkClient
                     Console.WriteLine("Unbekannte Eingabe: " + line);
                     return null;
             }
+        }
 
-            if (argumentField != null)
-            {
-                ScreenFieldAction fieldAction = words[0] == "search" ? new SearchAction() : words[0] == "lookup" ? new LookupAction()
-                    : words[0] == "edit" ? (ScreenFieldAction)new DirectEditAction() : new FieldHelpAction();
-                fieldAction.ScreenField = argumentField;
-                return fieldAction;
-            }
-            if (canvasField != null && words[0] == "delete")
-            {
-                canvasField.Deleted = true;
-            }
-            else if (canvasField != null)
-            {
-                return new ShowDesignerElementSettingsPageAction { ScreenCanvasFieldIndex = canvasFields.IndexOf(canvasField) };
-            }
-            return null;
+        /// <summary>
+        /// Die Aktion für das Feld mit dem Namen; sonst eine Meldung und null
+        /// </summary>
+        private static ScreenAction ForField(IEnumerable<ScreenField> fields, string name, ScreenFieldAction action)
+        {
+            action.ScreenField = Named(fields, f => f.Name, name);
+            return action.ScreenField == null ? null : action;
         }
 
         /// <summary>

@@ -14,13 +14,20 @@ namespace ELVAZO.NetworkClient.Resources
 
         #region Private: Verbindungen und Informationen vom Manager erhalten
 
+        /// <summary>
+        /// Die Adresse des Managers des aktuellen Benutzers
+        /// </summary>
+        internal static string ManagerAddress
+        {
+            get { return @"net.pipe://localhost/ElvazoClientNET_Manager_" + WindowsIdentity.GetCurrent().User.Value; }
+        }
+
         private static IManager TryConnect()
         {
             try
             {
                 var factory = new ChannelFactory<IManager>(
-                    new NetNamedPipeBinding(), new EndpointAddress(
-                        @"net.pipe://localhost/ElvazoClientNET_Manager_" + WindowsIdentity.GetCurrent().User.Value));
+                    new NetNamedPipeBinding(), new EndpointAddress(ManagerAddress));
                 var imanager = factory.CreateChannel();
 
                 imanager.Ping();

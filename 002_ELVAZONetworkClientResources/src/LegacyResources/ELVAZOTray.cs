@@ -3,6 +3,7 @@ using System.Linq;
 using ELVAZO.NetworkClient.Model;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace ELVAZO.NetworkClient.Resources.LegacyResources
 {
@@ -46,9 +47,9 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
         public static void RememberLogin(SessionData sessionData)
         {
             Process.Start(Path.Combine(VB6Environement.GetEnvironmentPath(), "ELVAZOTray.exe"),
-                sessionData.LoginUserId.Trim() + " " +
-                sessionData.LoginPassword.Trim() + " " +
-                sessionData.ConfigClient.Name);
+                QuoteArgument(sessionData.LoginUserId.Trim()) + " " +
+                QuoteArgument(sessionData.LoginPassword.Trim()) + " " +
+                QuoteArgument(sessionData.ConfigClient.Name));
         }
 
         public static void ClearRememberedLogin(SessionData sessionData)
@@ -57,9 +58,25 @@ namespace ELVAZO.NetworkClient.Resources.LegacyResources
 
             if (process != null)
             {
-                process.CloseMainWindow();
+                //Ohne Hauptfenster wird das Tray-Programm beendet
+                if (!process.CloseMainWindow())
+                {
+                    process.Kill();
+                }
                 process.WaitForExit();
             }
+        }
+
+        #endregion
+
+        #region Private
+
+        /// <summary>
+        /// Setzt ein Argument in Anführungszeichen, damit Leerzeichen, Anführungszeichen und Backslashes erhalten bleiben
+        /// </summary>
+        private static string QuoteArgument(string argument)
+        {
+            return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         #endregion

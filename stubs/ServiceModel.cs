@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Runtime.Serialization;
@@ -70,25 +71,24 @@ namespace System.ServiceModel
 
     #region Client
 
-    public class ChannelFactory<T>
+    public static class ChannelFactory<T>
     {
-        private readonly EndpointAddress address;
-
-        public ChannelFactory(NetNamedPipeBinding binding, EndpointAddress address)
-        {
-            this.address = address;
-        }
-
-        public T CreateChannel()
+        public static T CreateChannel(NetNamedPipeBinding binding, EndpointAddress address)
         {
             return (T)new PipeChannel(typeof(T), address.PipeName).GetTransparentProxy();
         }
     }
 
+    public interface ICommunicationObject
+    {
+        void Close();
+    }
+
     /// <summary>
-    /// Sendet jeden Aufruf der Schnittstelle über eine eigene Verbindung an den Host
+    /// Sendet jeden Aufruf der Schnittstelle über eine eigene Verbindung an den Host;
+    /// als ICommunicationObject geschlossen hält er keine Verbindung, die zu schliessen wäre
     /// </summary>
-    class PipeChannel : RealProxy
+    class PipeChannel : RealProxy, IRemotingTypeInfo
     {
         private readonly string pipeName;
         private readonly DataContractSerializer serializer;
@@ -100,9 +100,20 @@ namespace System.ServiceModel
             this.serializer = PipeMessage.CreateSerializer(contract);
         }
 
+        public string TypeName { get; set; }
+
+        public bool CanCastTo(Type fromType, object o)
+        {
+            return fromType == typeof(ICommunicationObject) || fromType.IsAssignableFrom(GetProxiedType());
+        }
+
         public override IMessage Invoke(IMessage message)
         {
             IMethodCallMessage call = (IMethodCallMessage)message;
+            if (call.MethodBase.DeclaringType == typeof(ICommunicationObject))
+            {
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
             object[] reply;
             using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
             {

@@ -26,9 +26,9 @@ namespace ELVAZO.NetworkClient.Resources
         {
             try
             {
-                var factory = new ChannelFactory<IManager>(
+                //Die Fabrik wird mit dem Kanal geschlossen
+                var imanager = ChannelFactory<IManager>.CreateChannel(
                     new NetNamedPipeBinding(), new EndpointAddress(ManagerAddress));
-                var imanager = factory.CreateChannel();
 
                 imanager.Ping();
 
@@ -52,7 +52,10 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
 
-                return imanager.GetAllInstances();
+                SessionInfo[] sessions = imanager.GetAllInstances();
+                ((ICommunicationObject)imanager).Close();
+
+                return sessions;
             }
 
             logger.Debug("Kein Manager aktiv, keine aktive Sitzung vorhanden.");
@@ -68,7 +71,10 @@ namespace ELVAZO.NetworkClient.Resources
             {
                 logger.Debug("Manager aktiv, aktive Sitzungen sind vorhanden.");
 
-                return imanager.GetInstanceByPid(pid);
+                SessionInfo sessionInfo = imanager.GetInstanceByPid(pid);
+                ((ICommunicationObject)imanager).Close();
+
+                return sessionInfo;
             }
 
             logger.Debug("Kein Manager aktiv, keine aktive Sitzung vorhanden.");
@@ -90,14 +96,17 @@ namespace ELVAZO.NetworkClient.Resources
                 logger.Debug("Der Manager wurde gestartet.");
             }
 
-            imanager = TryConnect();
+            imanager = imanager ?? TryConnect();
 
             if (imanager == null)
             {
                 throw new Exception("Die aktive Session konnte nicht registiert werden.");
             }
 
-            return imanager.RegisterInstance(sessionInfo);
+            bool registered = imanager.RegisterInstance(sessionInfo);
+            ((ICommunicationObject)imanager).Close();
+
+            return registered;
         }
 
         #endregion

@@ -400,6 +400,10 @@ namespace ELVAZO.NetworkClient.DUCPAdapter
                     nwStream.Close();
                     nwStream = null;
                 }
+                else if (tcpSocket != null)
+                {
+                    tcpSocket.Close();
+                }
             }
         }
 

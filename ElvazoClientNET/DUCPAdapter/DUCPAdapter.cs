@@ -569,11 +569,10 @@ namespace ELVAZO.NetworkClient.DUCPAdapter
 
             if (serverAction is CharSetReceivedServerAction)
             {
-                CharSetReceivedServerAction charsetReceivedServerAnswer = serverAction as CharSetReceivedServerAction;
+                CharSetReceivedServerAction charsetReceivedServerAction = serverAction as CharSetReceivedServerAction;
 
-                StringBuilder charsetBuilder = new StringBuilder();
                 bool[] availabeCharSet = new bool[256];
-                byte[] serverCharSet = Encoding.Default.GetBytes(charsetReceivedServerAnswer.ServerCharSet);
+                byte[] serverCharSet = Encoding.Default.GetBytes(charsetReceivedServerAction.ServerCharSet);
 
                 for (short x = 0x20; x < 256; x++)
                 {
@@ -918,16 +917,15 @@ namespace ELVAZO.NetworkClient.DUCPAdapter
 
         private ServerAction HelpAnswerReceived(SessionData sessionData, object customData, string simpleLine, byte[] binaryData)
         {
-            string s = simpleLine;
             ScreenField f = customData as ScreenField;
 
             logger.ClientFormat("Der Feldhilfetext für das Feld {0} wurde empfangen und wird nun angezeigt...",f.Name);
 
             ScreenStructure screen = sessionData.Screens.Last();
             sessionData.Message = new ScreenMessage();
-            sessionData.Message.Title = "Hilfe für Feld " + f.Name.ToString();
+            sessionData.Message.Title = "Hilfe für Feld " + f.Name;
             sessionData.Message.HeadingLine = f.Description;
-            sessionData.Message.Text = s;
+            sessionData.Message.Text = simpleLine;
             sessionData.Message.Buttons = ELVAZO.NetworkClient.Model.Enums.MessageButtons.Ok;
             sessionData.Message.MessageType = ELVAZO.NetworkClient.Model.Enums.MessageType.Information;
 
